@@ -216,7 +216,7 @@ public class TestFMOD : UniverseBehaviour
         instrumentDsp.getType(out instrumentDSPType);
         Debug.LogFormat("DSP {0} '{1}'", 2, instrumentDSPType);
 
-        instrumentDsp.getNumParameters(ref numParams);
+        instrumentDsp.getNumParameters(out numParams);
         for (int i = 0; i < numParams; ++i)
         {
             instrumentDsp.getParameterInfo(i, out dpd);
