@@ -322,12 +322,11 @@ public class AudioStaticState
         => true;
 
     /// <summary>
-    /// Backslash separators are used to build this path, while LoadPlugins joins file names to it
-    /// with "/".
+    /// Joined with "/", which names the folder on every host, as LoadPlugins does for file names.
     /// </summary>
-    private static string GetPluginPath() => Application.dataPath + @"\Plugins\x86_64";
+    private static string GetPluginPath() => Application.dataPath + "/Plugins/x86_64";
 
-    private static string GetBankPath() => Application.streamingAssetsPath + @"\Desktop";
+    private static string GetBankPath() => Application.streamingAssetsPath + "/Desktop";
 
     /// <summary>
     /// The AOT attribute lets native FMOD code call this static method when scripts are compiled
