@@ -27,16 +27,19 @@ public class AudioLog
     [Conditional("UNIVERSE_LOGGING"), Conditional("UNITY_EDITOR")]
     public void LogNotification( string message )
     {
+        LogInternal(message, null, LogType.Log, true);
     }
 
     [Conditional("UNIVERSE_LOGGING"), Conditional("UNITY_EDITOR")]
     public void Log(string message, LogType logType)
     {
+        LogInternal(message, null, logType, false);
     }
 
     [Conditional("UNIVERSE_LOGGING"), Conditional("UNITY_EDITOR")]
     public void Log(UnityEngine.Object context, string message, LogType logType)
     {
+        LogInternal(message, context, logType, false);
     }
 
     [Conditional("UNIVERSE_LOGGING"), Conditional("UNITY_EDITOR")]

@@ -465,7 +465,7 @@ public class AudioSystem
 
     public void LogBankLoadingState (string header)
     {
-        staticState.GetBankLoadingStateDebug (header);
+        LogNormal (staticState.GetBankLoadingStateDebug (header));
 
     }
 
@@ -489,6 +489,12 @@ public class AudioSystem
 
     string lastDebugText;
     float lastDebugUpdate;
+
+    void OnGUI ()
+    {
+        GUI.Window (0, new Rect (10, 10, 300, 150), DrawDebugOverlay, "Audio");
+    }
+
 
     void DrawDebugOverlay (int windowID)
     {
@@ -842,9 +848,11 @@ public class AudioSystem
         {
             if (instance != null)
             {                
+                instance.audioLog.Log (message, LogType.Log);
             }
             else
             {             
+                UnityEngine.Debug.Log (message);
             }
         }
     }
@@ -854,9 +862,11 @@ public class AudioSystem
     {
         if (instance != null)
         {
+            instance.audioLog.Log (message, logType);
         }
         else
         {
+            UnityEngine.Debug.unityLogger.Log (logType, message);
         }
     }
 
@@ -866,9 +876,11 @@ public class AudioSystem
         {
             if (instance != null)
             {
+                instance.audioLog.LogNotification (message);
             }
             else
             {                
+                UnityEngine.Debug.Log (message);
             }
         }
     }
@@ -878,15 +890,18 @@ public class AudioSystem
     {
         if (instance != null)
         {            
+            instance.audioLog.Log (context, message, logType);
         }
         else
         {
+            UnityEngine.Debug.unityLogger.Log (logType, message, context);
         }
     }
 
 
     public static void LogProfile (UnityEngine.Object context, string actionName, DebugUtils.Timer timer)
     {
+        LogFormat (LogType.Log, context, "{0}: {1} ms", actionName, timer.elapsedMilliseconds);
     }
 
 
@@ -896,6 +911,11 @@ public class AudioSystem
         if (instance != null)
         {
             string s = string.Format (format, args);
+            instance.audioLog.Log (context, s, logType);
+        }
+        else
+        {
+            UnityEngine.Debug.unityLogger.Log (logType, string.Format (format, args), context);
         }
     }
 
