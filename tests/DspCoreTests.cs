@@ -1,6 +1,6 @@
 using Xunit;
 
-public class FilterTests
+public class DspCoreTests
 {
     [Fact]
     public void CommandBufferRecordsFollowTheHandshake ()
