@@ -10,10 +10,10 @@ public class FilterMedian3
     public float Process (float x)
     {
         float y = x;
-        // Strict comparisons mean ties fall through, and then the current input is returned.
-        if (x1 > x && x > x2 || x2 > x && x > x1)
+        // Ties count as between, so two equal inputs are the median whatever the third.
+        if (x1 >= x && x >= x2 || x2 >= x && x >= x1)
             y = x;
-        else if (x > x1 && x1 > x2 || x2 > x1 && x1 > x)
+        else if (x >= x1 && x1 >= x2 || x2 >= x1 && x1 >= x)
             y = x1;
         else if (x > x2 && x2 > x1 || x1 > x2 && x2 > x)
             y = x2;
