@@ -184,7 +184,7 @@ public static class FMODUtils
 
     /// <summary>
     /// Matches on the name reported by getInfo and only looks at the instance's top channel group,
-    /// not its subgroups. dspIdx stays -1 when nothing matches.
+    /// not its subgroups. dspIdx stays -1 and dsp an empty handle when nothing matches.
     /// </summary>
     public static bool FindDSPOnEventInstance(FMOD.Studio.EventInstance evtInstance, string dspName, out FMOD.DSP dsp, out int dspIdx, UnityEngine.Object context)
     {
@@ -214,6 +214,7 @@ public static class FMODUtils
                 return true;
             }
         }
+        dsp = new FMOD.DSP();
         return false;
     }
 
