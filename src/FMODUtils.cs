@@ -14,19 +14,10 @@ public static class FMODUtils
         var ret = inst.getChannelGroup(out group);
         if (ret == FMOD.RESULT.OK)
         {
+            // The recursion only increments, so counting starts from 0 once the group is had.
+            channelCountReal = 0;
+            channelCountVirtual = 0;
             GetVirtualizationInfoRecursive(group, ref channelCountReal, ref channelCountVirtual);
-
-            // The recursion only increments, so -1 here means no channel was counted; with one
-            // real channel the result would be 0 rather than 1, so this branch cannot be reached
-            // and the value is never pulled back to 0 after a success.
-            if (channelCountReal == -1)
-            {
-                channelCountReal = 0;
-            }
-            if (channelCountVirtual == -1)
-            {
-                channelCountVirtual = 0;
-            }
         }
     }
 
@@ -78,6 +69,15 @@ public static class FMODUtils
 
     public static int GetParameterIdx(FMOD.Studio.EventDescription evtDesc, string paramName)
     {
+        int count;
+        evtDesc.getParameterDescriptionCount(out count);
+        for (int i = 0; i < count; ++i)
+        {
+            FMOD.Studio.PARAMETER_DESCRIPTION desc;
+            evtDesc.getParameterDescriptionByIndex(i, out desc);
+            if (desc.name == paramName)
+                return i;
+        }
         return -1;
     }
 

@@ -731,9 +731,10 @@ namespace FMOD
         /// <summary>The root group has no parent: the call fails there.</summary>
         public RESULT getParentGroup (out ChannelGroup group)
         {
-            group = new ChannelGroup { o = o?.parent };
-            if (!Obj.Live (o)) return Obj.Bad (o);
-            return o.parent != null ? RESULT.OK : Obj.Fail (o, RESULT.ERR_INVALID_HANDLE);
+            var self = o;
+            group = new ChannelGroup { o = self?.parent };
+            if (!Obj.Live (self)) return Obj.Bad (self);
+            return self.parent != null ? RESULT.OK : Obj.Fail (self, RESULT.ERR_INVALID_HANDLE);
         }
 
         public RESULT getNumGroups (out int numgroups)
@@ -916,6 +917,12 @@ namespace FMOD
         public RESULT getMeteringInfo (IntPtr zero, out DSP_METERING_INFO outputInfo)
         {
             outputInfo = new DSP_METERING_INFO { numchannels = 2, rmslevel = new float[32] };
+            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+        }
+
+        public RESULT getNumInputs (out int numinputs)
+        {
+            numinputs = o?.inputs.Count ?? 0;
             return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
         }
 
