@@ -205,6 +205,18 @@ namespace FMOD
         }
 
         internal static RESULT Bad (Obj o, [CallerMemberName] string function = "") => Fail (o, RESULT.ERR_INVALID_HANDLE, function);
+        internal static RESULT Check (Obj o, [CallerMemberName] string function = "") => Live (o) ? RESULT.OK : Bad (o, function);
+
+        /// <summary>The item at index of a live object's list; an index outside it fails with ERR_INVALID_PARAM.</summary>
+        internal static RESULT At<T> (Obj o, List<T> list, int index, out T item, [CallerMemberName] string function = "") where T : class
+        {
+            item = null;
+            if (!Live (o)) return Bad (o, function);
+            if (index < 0 || index >= list.Count)
+                return Fail (o, RESULT.ERR_INVALID_PARAM, function);
+            item = list[index];
+            return RESULT.OK;
+        }
     }
 
     internal class PluginObj
@@ -432,7 +444,7 @@ namespace FMOD
             return RESULT.OK;
         }
 
-        public RESULT update () => Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+        public RESULT update () => Obj.Check (o);
 
         public RESULT setCallback (SYSTEM_CALLBACK callback, SYSTEM_CALLBACK_TYPE callbackmask)
         {
@@ -452,7 +464,7 @@ namespace FMOD
         public RESULT getOutput (out OUTPUTTYPE output)
         {
             output = o?.output ?? OUTPUTTYPE.AUTODETECT;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT setSoftwareChannels (int numsoftwarechannels)
@@ -465,7 +477,7 @@ namespace FMOD
         public RESULT getSoftwareChannels (out int numsoftwarechannels)
         {
             numsoftwarechannels = o?.softwareChannels ?? 0;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT setSoftwareFormat (int samplerate, SPEAKERMODE speakermode, int numrawspeakers)
@@ -482,7 +494,7 @@ namespace FMOD
             samplerate = o?.sampleRate ?? 0;
             speakermode = o?.speakerMode ?? SPEAKERMODE.DEFAULT;
             numrawspeakers = o?.rawSpeakers ?? 0;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT setDSPBufferSize (uint bufferlength, int numbuffers)
@@ -497,7 +509,7 @@ namespace FMOD
         {
             bufferlength = o?.bufferLength ?? 0;
             numbuffers = o?.numBuffers ?? 0;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT setAdvancedSettings (ref ADVANCEDSETTINGS settings)
@@ -517,13 +529,13 @@ namespace FMOD
         public RESULT getVersion (out uint version)
         {
             version = CoreObj.version;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT getDriver (out int driver)
         {
             driver = 0;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         /// <summary>One driver, reporting the software format.</summary>
@@ -541,7 +553,7 @@ namespace FMOD
         {
             channels = o?.playing.Count ?? 0;
             realchannels = Math.Min (channels, o?.softwareChannels ?? 0);
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT mixerSuspend ()
@@ -561,7 +573,7 @@ namespace FMOD
         public RESULT getMasterChannelGroup (out ChannelGroup channelgroup)
         {
             channelgroup = new ChannelGroup { o = o?.master };
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT setPluginPath (string path)
@@ -594,17 +606,14 @@ namespace FMOD
         public RESULT getNumPlugins (PLUGINTYPE plugintype, out int numplugins)
         {
             numplugins = o?.plugins.Count ?? 0;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT getPluginHandle (PLUGINTYPE plugintype, int index, out uint handle)
         {
-            handle = 0;
-            if (!Obj.Live (o)) return Obj.Bad (o);
-            if (index < 0 || index >= o.plugins.Count)
-                return Obj.Fail (o, RESULT.ERR_INVALID_PARAM);
-            handle = o.plugins[index].handle;
-            return RESULT.OK;
+            var result = Obj.At (o, o?.plugins, index, out var plugin);
+            handle = plugin?.handle ?? 0;
+            return result;
         }
 
         /// <summary>The name is cut to the buffer length given, less its terminating zero.</summary>
@@ -636,7 +645,7 @@ namespace FMOD
         public RESULT createDSPByType (DSP_TYPE type, out DSP dsp)
         {
             dsp = new DSP { o = Obj.Live (o) ? new DSPObj (o, type, null) : null };
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT createSound (byte[] data, MODE mode, ref CREATESOUNDEXINFO exinfo, out Sound sound)
@@ -706,13 +715,13 @@ namespace FMOD
         public RESULT isVirtual (out bool isvirtual)
         {
             isvirtual = Obj.Live (o) && o.isVirtual;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT getNumDSPs (out int numdsps)
         {
             numdsps = o?.dsps.Count ?? 0;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
     }
 
@@ -725,7 +734,7 @@ namespace FMOD
         public RESULT getName (out string name, int namelen)
         {
             name = o == null ? null : o.name.Length < namelen ? o.name : o.name.Substring (0, namelen - 1);
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         /// <summary>The root group has no parent: the call fails there.</summary>
@@ -740,49 +749,40 @@ namespace FMOD
         public RESULT getNumGroups (out int numgroups)
         {
             numgroups = o?.children.Count ?? 0;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT getGroup (int index, out ChannelGroup group)
         {
-            group = new ChannelGroup ();
-            if (!Obj.Live (o)) return Obj.Bad (o);
-            if (index < 0 || index >= o.children.Count)
-                return Obj.Fail (o, RESULT.ERR_INVALID_PARAM);
-            group.o = o.children[index];
-            return RESULT.OK;
+            var result = Obj.At (o, o?.children, index, out var child);
+            group = new ChannelGroup { o = child };
+            return result;
         }
 
         public RESULT getNumChannels (out int numchannels)
         {
             numchannels = o?.channels.Count ?? 0;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT getChannel (int index, out Channel channel)
         {
-            channel = new Channel ();
-            if (!Obj.Live (o)) return Obj.Bad (o);
-            if (index < 0 || index >= o.channels.Count)
-                return Obj.Fail (o, RESULT.ERR_INVALID_PARAM);
-            channel.o = o.channels[index];
-            return RESULT.OK;
+            var result = Obj.At (o, o?.channels, index, out var item);
+            channel = new Channel { o = item };
+            return result;
         }
 
         public RESULT getNumDSPs (out int numdsps)
         {
             numdsps = o?.dsps.Count ?? 0;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT getDSP (int index, out DSP dsp)
         {
-            dsp = new DSP ();
-            if (!Obj.Live (o)) return Obj.Bad (o);
-            if (index < 0 || index >= o.dsps.Count)
-                return Obj.Fail (o, RESULT.ERR_INVALID_PARAM);
-            dsp.o = o.dsps[index];
-            return RESULT.OK;
+            var result = Obj.At (o, o?.dsps, index, out var item);
+            dsp = new DSP { o = item };
+            return result;
         }
 
         public RESULT addDSP (int index, DSP dsp)
@@ -813,6 +813,12 @@ namespace FMOD
     {
         internal DSPObj o;
 
+        RESULT Parameter (int index, [CallerMemberName] string function = "")
+        {
+            if (!Obj.Live (o)) return Obj.Bad (o, function);
+            return index >= 0 && index < o.values.Length ? RESULT.OK : Obj.Fail (o, RESULT.ERR_INVALID_PARAM, function);
+        }
+
         public bool hasHandle () => o != null;
 
         public RESULT release ()
@@ -825,7 +831,7 @@ namespace FMOD
         public RESULT getType (out DSP_TYPE type)
         {
             type = o?.type ?? DSP_TYPE.UNKNOWN;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT getInfo (out string name, out uint version, out int channels, out int configwidth, out int configheight)
@@ -833,21 +839,20 @@ namespace FMOD
             name = o?.name;
             version = o?.plugin?.version ?? CoreObj.version;
             channels = configwidth = configheight = 0;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT getNumParameters (out int numparams)
         {
             numparams = o?.values.Length ?? 0;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT getParameterInfo (int index, out DSP_PARAMETER_DESC desc)
         {
             desc = new DSP_PARAMETER_DESC ();
-            if (!Obj.Live (o)) return Obj.Bad (o);
-            if (index < 0 || index >= o.values.Length)
-                return Obj.Fail (o, RESULT.ERR_INVALID_PARAM);
+            var result = Parameter (index);
+            if (result != RESULT.OK) return result;
             desc.type = index == 0 ? DSP_PARAMETER_TYPE.INT : index == 1 ? DSP_PARAMETER_TYPE.DATA : DSP_PARAMETER_TYPE.FLOAT;
             desc.name = index == 0 ? "opcode" : index == 1 ? "data" : "param" + index;
             desc.label = "";
@@ -858,14 +863,13 @@ namespace FMOD
         public RESULT getDataParameterIndex (int datatype, out int index)
         {
             index = o?.plugin != null && datatype == (int)DSP_PARAMETER_DATA_TYPE.USER ? 1 : -1;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT setParameterInt (int index, int value)
         {
-            if (!Obj.Live (o)) return Obj.Bad (o);
-            if (index < 0 || index >= o.values.Length)
-                return Obj.Fail (o, RESULT.ERR_INVALID_PARAM);
+            var result = Parameter (index);
+            if (result != RESULT.OK) return result;
             if (index == 0)
                 o.opcode = value;
             o.values[index] = value;
@@ -874,9 +878,8 @@ namespace FMOD
 
         public RESULT setParameterFloat (int index, float value)
         {
-            if (!Obj.Live (o)) return Obj.Bad (o);
-            if (index < 0 || index >= o.values.Length)
-                return Obj.Fail (o, RESULT.ERR_INVALID_PARAM);
+            var result = Parameter (index);
+            if (result != RESULT.OK) return result;
             o.values[index] = value;
             return RESULT.OK;
         }
@@ -884,18 +887,16 @@ namespace FMOD
         public RESULT getParameterFloat (int index, out float value)
         {
             value = 0f;
-            if (!Obj.Live (o)) return Obj.Bad (o);
-            if (index < 0 || index >= o.values.Length)
-                return Obj.Fail (o, RESULT.ERR_INVALID_PARAM);
+            var result = Parameter (index);
+            if (result != RESULT.OK) return result;
             value = o.values[index];
             return RESULT.OK;
         }
 
         public RESULT setParameterData (int index, byte[] data)
         {
-            if (!Obj.Live (o)) return Obj.Bad (o);
-            if (index < 0 || index >= o.values.Length)
-                return Obj.Fail (o, RESULT.ERR_INVALID_PARAM);
+            var result = Parameter (index);
+            if (result != RESULT.OK) return result;
             o.SetData (index, data);
             return RESULT.OK;
         }
@@ -904,26 +905,25 @@ namespace FMOD
         {
             data = IntPtr.Zero;
             length = 0;
-            if (!Obj.Live (o)) return Obj.Bad (o);
-            if (index < 0 || index >= o.values.Length)
-                return Obj.Fail (o, RESULT.ERR_INVALID_PARAM);
+            var result = Parameter (index);
+            if (result != RESULT.OK) return result;
             data = o.GetData (index, out length);
             return RESULT.OK;
         }
 
-        public RESULT setMeteringEnabled (bool inputEnabled, bool outputEnabled) => Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+        public RESULT setMeteringEnabled (bool inputEnabled, bool outputEnabled) => Obj.Check (o);
 
         /// <summary>Two channels with no signal: the stand-in renders no audio.</summary>
         public RESULT getMeteringInfo (IntPtr zero, out DSP_METERING_INFO outputInfo)
         {
             outputInfo = new DSP_METERING_INFO { numchannels = 2, rmslevel = new float[32] };
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT getNumInputs (out int numinputs)
         {
             numinputs = o?.inputs.Count ?? 0;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT addInput (DSP input, out DSPConnection connection, DSPCONNECTION_TYPE type)

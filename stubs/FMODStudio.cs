@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -63,30 +64,48 @@ namespace FMOD.Studio
             return p;
         }
 
-        internal static RESULT Find (Obj owner, List<ParamDef> list, PARAMETER_ID id, out ParamDef p)
+        static RESULT Find (Obj owner, List<ParamDef> list, PARAMETER_ID id, out ParamDef p, string function)
         {
             p = list.Find (d => d.desc.id.data1 == id.data1);
-            return p != null ? RESULT.OK : Obj.Fail (owner, RESULT.ERR_INVALID_PARAM);
+            return p != null ? RESULT.OK : Obj.Fail (owner, RESULT.ERR_INVALID_PARAM, function);
         }
 
-        internal static RESULT FindByName (Obj owner, List<ParamDef> list, string name, out PARAMETER_DESCRIPTION desc)
+        internal static RESULT Set (Obj owner, List<ParamDef> list, PARAMETER_ID id, float value, [CallerMemberName] string function = "")
         {
-            var p = list.Find (d => string.Equals (d.desc.name, name, StringComparison.OrdinalIgnoreCase));
-            desc = p?.desc ?? new PARAMETER_DESCRIPTION ();
-            return p != null ? RESULT.OK : Obj.Fail (owner, RESULT.ERR_EVENT_NOTFOUND);
+            var result = Find (owner, list, id, out var p, function);
+            if (p != null)
+                p.value = value;
+            return result;
         }
 
         /// <summary>An unknown label fails and leaves the value as it was.</summary>
-        internal RESULT SetLabel (Obj owner, string label)
+        internal static RESULT SetLabel (Obj owner, List<ParamDef> list, PARAMETER_ID id, string label, [CallerMemberName] string function = "")
         {
-            int index = Array.IndexOf (labels, label);
+            var result = Find (owner, list, id, out var p, function);
+            if (p == null)
+                return result;
+            int index = Array.IndexOf (p.labels, label);
             if (index < 0)
-                return Obj.Fail (owner, RESULT.ERR_INVALID_PARAM);
-            value = index;
+                return Obj.Fail (owner, RESULT.ERR_INVALID_PARAM, function);
+            p.value = index;
             return RESULT.OK;
         }
 
-        internal float finalValue => Math.Clamp (value, desc.minimum, desc.maximum);
+        /// <summary>The value as set, and the final value clamped to the parameter's range.</summary>
+        internal static RESULT Get (Obj owner, List<ParamDef> list, PARAMETER_ID id, out float value, out float finalValue, [CallerMemberName] string function = "")
+        {
+            var result = Find (owner, list, id, out var p, function);
+            value = p?.value ?? 0f;
+            finalValue = p != null ? Math.Clamp (p.value, p.desc.minimum, p.desc.maximum) : 0f;
+            return result;
+        }
+
+        internal static RESULT FindByName (Obj owner, List<ParamDef> list, string name, out PARAMETER_DESCRIPTION desc, [CallerMemberName] string function = "")
+        {
+            var p = list.Find (d => string.Equals (d.desc.name, name, StringComparison.OrdinalIgnoreCase));
+            desc = p?.desc ?? new PARAMETER_DESCRIPTION ();
+            return p != null ? RESULT.OK : Obj.Fail (owner, RESULT.ERR_EVENT_NOTFOUND, function);
+        }
     }
 
     internal class BankObj : Obj
@@ -267,7 +286,7 @@ namespace FMOD.Studio
         public RESULT getCoreSystem (out FMOD.System coresystem)
         {
             coresystem = new FMOD.System { o = o?.core };
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT initialize (int maxchannels, INITFLAGS studioflags, FMOD.INITFLAGS flags, IntPtr extradriverdata)
@@ -330,13 +349,13 @@ namespace FMOD.Studio
         public RESULT getBankCount (out int count)
         {
             count = o?.banks.Count ?? 0;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT getBankList (out Bank[] array)
         {
             array = Obj.Live (o) ? o.banks.Select (b => new Bank { o = b }).ToArray () : null;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         /// <summary>Events and buses; a bus's id is made from its path.</summary>
@@ -403,38 +422,23 @@ namespace FMOD.Studio
             return Obj.Live (o) ? ParamDef.FindByName (o, o.globals, name, out parameter) : Obj.Bad (o);
         }
 
-        public RESULT setParameterByID (PARAMETER_ID id, float value, bool ignoreseekspeed = false)
-        {
-            if (!Obj.Live (o)) return Obj.Bad (o);
-            var result = ParamDef.Find (o, o.globals, id, out var p);
-            if (p != null)
-                p.value = value;
-            return result;
-        }
+        public RESULT setParameterByID (PARAMETER_ID id, float value, bool ignoreseekspeed = false) =>
+            Obj.Live (o) ? ParamDef.Set (o, o.globals, id, value) : Obj.Bad (o);
 
-        public RESULT setParameterByIDWithLabel (PARAMETER_ID id, string label, bool ignoreseekspeed = false)
-        {
-            if (!Obj.Live (o)) return Obj.Bad (o);
-            var result = ParamDef.Find (o, o.globals, id, out var p);
-            return p != null ? p.SetLabel (o, label) : result;
-        }
+        public RESULT setParameterByIDWithLabel (PARAMETER_ID id, string label, bool ignoreseekspeed = false) =>
+            Obj.Live (o) ? ParamDef.SetLabel (o, o.globals, id, label) : Obj.Bad (o);
 
-        /// <summary>The value as set, and the final value clamped to the parameter's range.</summary>
         public RESULT getParameterByID (PARAMETER_ID id, out float value, out float finalvalue)
         {
             value = finalvalue = 0f;
-            if (!Obj.Live (o)) return Obj.Bad (o);
-            var result = ParamDef.Find (o, o.globals, id, out var p);
-            value = p?.value ?? 0f;
-            finalvalue = p?.finalValue ?? 0f;
-            return result;
+            return Obj.Live (o) ? ParamDef.Get (o, o.globals, id, out value, out finalvalue) : Obj.Bad (o);
         }
 
         public RESULT getCPUUsage (out CPU_USAGE usage, out FMOD.CPU_USAGE usage_core)
         {
             usage = new CPU_USAGE ();
             usage_core = new FMOD.CPU_USAGE ();
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         /// <summary>Live event instance handles now and at the peak.</summary>
@@ -463,25 +467,25 @@ namespace FMOD.Studio
         public RESULT getLoadingState (out LOADING_STATE state)
         {
             state = Obj.Live (o) ? LOADING_STATE.LOADED : LOADING_STATE.UNLOADED;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT getSampleLoadingState (out LOADING_STATE state)
         {
             state = Obj.Live (o) ? o.sampleState : LOADING_STATE.UNLOADED;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT getEventCount (out int count)
         {
             count = o?.events.Count ?? 0;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT getPath (out string path)
         {
             path = o?.path;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
     }
 
@@ -495,29 +499,26 @@ namespace FMOD.Studio
         public RESULT getID (out GUID id)
         {
             id = o != null ? new GUID (o.guid) : new GUID ();
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT getPath (out string path)
         {
             path = o?.path;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT getParameterDescriptionCount (out int count)
         {
             count = o?.parameters.Count ?? 0;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT getParameterDescriptionByIndex (int index, out PARAMETER_DESCRIPTION parameter)
         {
-            parameter = new PARAMETER_DESCRIPTION ();
-            if (!Obj.Live (o)) return Obj.Bad (o);
-            if (index < 0 || index >= o.parameters.Count)
-                return Obj.Fail (o, RESULT.ERR_INVALID_PARAM);
-            parameter = o.parameters[index].desc;
-            return RESULT.OK;
+            var result = Obj.At (o, o?.parameters, index, out var p);
+            parameter = p?.desc ?? new PARAMETER_DESCRIPTION ();
+            return result;
         }
 
         public RESULT getParameterDescriptionByName (string name, out PARAMETER_DESCRIPTION parameter)
@@ -529,7 +530,7 @@ namespace FMOD.Studio
         public RESULT getSampleLoadingState (out LOADING_STATE state)
         {
             state = o?.bank.sampleState ?? LOADING_STATE.UNLOADED;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT createInstance (out EventInstance instance)
@@ -584,13 +585,13 @@ namespace FMOD.Studio
         public RESULT getDescription (out EventDescription description)
         {
             description = new EventDescription { o = o?.desc };
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT getPlaybackState (out PLAYBACK_STATE state)
         {
             state = o?.state ?? PLAYBACK_STATE.STOPPED;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         /// <summary>Only while starting or playing: the group exists while the instance plays.</summary>
@@ -614,13 +615,13 @@ namespace FMOD.Studio
         public RESULT get3DAttributes (out ATTRIBUTES_3D attributes)
         {
             attributes = o?.attributes ?? new ATTRIBUTES_3D ();
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT getPitch (out float pitch, out float finalpitch)
         {
             pitch = finalpitch = o?.pitch ?? 0f;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT setPitch (float pitch)
@@ -633,7 +634,7 @@ namespace FMOD.Studio
         public RESULT getVolume (out float volume, out float finalvolume)
         {
             volume = finalvolume = o?.volume ?? 0f;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         public RESULT setVolume (float volume)
@@ -643,30 +644,16 @@ namespace FMOD.Studio
             return RESULT.OK;
         }
 
-        public RESULT setParameterByID (PARAMETER_ID id, float value, bool ignoreseekspeed = false)
-        {
-            if (!Obj.Live (o)) return Obj.Bad (o);
-            var result = ParamDef.Find (o, o.parameters, id, out var p);
-            if (p != null)
-                p.value = value;
-            return result;
-        }
+        public RESULT setParameterByID (PARAMETER_ID id, float value, bool ignoreseekspeed = false) =>
+            Obj.Live (o) ? ParamDef.Set (o, o.parameters, id, value) : Obj.Bad (o);
 
-        public RESULT setParameterByIDWithLabel (PARAMETER_ID id, string label, bool ignoreseekspeed = false)
-        {
-            if (!Obj.Live (o)) return Obj.Bad (o);
-            var result = ParamDef.Find (o, o.parameters, id, out var p);
-            return p != null ? p.SetLabel (o, label) : result;
-        }
+        public RESULT setParameterByIDWithLabel (PARAMETER_ID id, string label, bool ignoreseekspeed = false) =>
+            Obj.Live (o) ? ParamDef.SetLabel (o, o.parameters, id, label) : Obj.Bad (o);
 
         public RESULT getParameterByID (PARAMETER_ID id, out float value, out float finalvalue)
         {
             value = finalvalue = 0f;
-            if (!Obj.Live (o)) return Obj.Bad (o);
-            var result = ParamDef.Find (o, o.parameters, id, out var p);
-            value = p?.value ?? 0f;
-            finalvalue = p?.finalValue ?? 0f;
-            return result;
+            return Obj.Live (o) ? ParamDef.Get (o, o.parameters, id, out value, out finalvalue) : Obj.Bad (o);
         }
     }
 
@@ -698,7 +685,7 @@ namespace FMOD.Studio
         public RESULT getMute (out bool mute)
         {
             mute = o?.mute ?? false;
-            return Obj.Live (o) ? RESULT.OK : Obj.Bad (o);
+            return Obj.Check (o);
         }
 
         /// <summary>Queued: the bus's group can be had once the lock has been applied.</summary>
