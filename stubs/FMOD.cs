@@ -29,13 +29,13 @@ namespace FMOD
         {
             switch (errcode)
             {
-                case RESULT.OK: return "No errors.";
-                case RESULT.ERR_FILE_NOTFOUND: return "File not found.";
-                case RESULT.ERR_INVALID_HANDLE: return "An invalid object handle was used.";
-                case RESULT.ERR_INVALID_PARAM: return "An invalid parameter was passed to this function.";
-                case RESULT.ERR_EVENT_NOTFOUND: return "The requested event, parameter, bus or vca could not be found.";
-                case RESULT.ERR_EVENT_ALREADY_LOADED: return "The specified bank has already been loaded.";
-                default: return "The requested object is not loaded.";
+                case RESULT.OK: return "Nothing went wrong.";
+                case RESULT.ERR_FILE_NOTFOUND: return "No file at that path.";
+                case RESULT.ERR_INVALID_HANDLE: return "The handle points at nothing live.";
+                case RESULT.ERR_INVALID_PARAM: return "An argument is out of range or empty.";
+                case RESULT.ERR_EVENT_NOTFOUND: return "No event, bus or parameter by that path or id.";
+                case RESULT.ERR_EVENT_ALREADY_LOADED: return "This bank is loaded already.";
+                default: return "Nothing is loaded for it yet.";
             }
         }
     }

@@ -77,7 +77,7 @@ public class DiagnosticsTests : IDisposable
         AudioDebug.LogNotification ("a notification");
         AudioSystem.LogProfile (null, "profiled", DebugUtils.GetTimer ());
         string log = AudioScene.ReadLog ();
-        Assert.Contains ("FMOD Error: Get bus: ERR_EVENT_NOTFOUND The requested event, parameter, bus or vca could not be found.\n", log);
+        Assert.Contains ("FMOD Error: Get bus: ERR_EVENT_NOTFOUND No event, bus or parameter by that path or id.\n", log);
         Assert.Contains ("an error\n", log);
         Assert.Contains ("\n\na notification\n\n", log);
         Assert.Matches ("profiled: [0-9]+ ms\n", log);
@@ -89,7 +89,7 @@ public class DiagnosticsTests : IDisposable
         AudioSystem.Check (RESULT.ERR_FILE_NOTFOUND, "Open");
         AudioDebug.LogWarningFormat (null, "warned {0}", 3);
         Console.SetOut (stdout);
-        Assert.Equal ("[Error] FMOD Error: Open: ERR_FILE_NOTFOUND File not found.\n[Warning] warned 3\n", console.ToString ());
+        Assert.Equal ("[Error] FMOD Error: Open: ERR_FILE_NOTFOUND No file at that path.\n[Warning] warned 3\n", console.ToString ());
     }
 
     [Fact]
@@ -151,7 +151,7 @@ public class DiagnosticsTests : IDisposable
         Assert.Equal ("[null]", FMODUtils.GetChannelGroupPath (new ChannelGroup ()));
         move.stop (FMOD.Studio.STOP_MODE.IMMEDIATE);
         audio.FlushCommands (null);
-        Assert.Equal ("[GetEventInstanceChannelGroupPath error: The requested object is not loaded.]", FMODUtils.GetEventInstanceChannelGroupPath (move, null));
+        Assert.Equal ("[GetEventInstanceChannelGroupPath error: Nothing is loaded for it yet.]", FMODUtils.GetEventInstanceChannelGroupPath (move, null));
     }
 
     [Fact]
