@@ -46,12 +46,10 @@ public class AudioSourceController : UniverseBehaviour, IEventInstanceController
 
     bool TryCreateInstance()
     {
-        if (AudioSystem.instance == null || !AudioSystem.instance.TryGetEventDescription(audioEvent.eventName, out _)) {
+        if (AudioSystem.instance == null || !AudioSystem.instance.TryGetEventDescription(audioEvent.eventName, out eventDescription)) {
             return false;
         }
 
-        audioEvent.SetEventName(audioEvent.eventName);
-        eventDescription = AudioSystem.instance.GetEventDescription(new EventReference { Guid = audioEvent.GetGuid() }, this);
         AudioSystem.Check(eventDescription.createInstance(out eventInstance), "Create instance of " + audioEvent.ToDebugString(), this);
 
         envelopeParameters = GetComponents<AudioSetEnvelopeParameter>();
