@@ -322,7 +322,7 @@ public class AudioDSPCore : UniverseBehaviour
 
         int count = buf.Length;
         Marshal.Copy(ptrVoid, buf, 0, Mathf.Min(count,(int)n));
-        return (int)n;
+        return Mathf.Min(count,(int)n);
     }
 
     long GetDataInt64(ref DSP d, Opcode opcode)

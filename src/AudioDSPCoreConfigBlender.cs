@@ -105,7 +105,7 @@ public class AudioDSPCoreConfigBlender : UniverseBehaviour, IAudioDSPCoreConfigC
         var poolConfigs = AudioDSPCoreConfig.GetAllConfigs();
         int poolSize = poolConfigs.count;
 
-        configs = new AudioDSPCoreConfig[poolSize];
+        configs = new AudioDSPCoreConfig[poolSize + 1];
 
         // skip ourself (+1 for default config on end)
         var configsCount = 0;
@@ -124,15 +124,14 @@ public class AudioDSPCoreConfigBlender : UniverseBehaviour, IAudioDSPCoreConfigC
         configs[configsCount++] = defaultConfig;
         configCount = configsCount;
 
-        // Sized by maxParamCount, so at most 15 pooled configs plus the default fit.
-        weights = new float[AudioDSPCore.Config.maxParamCount];
+        weights = new float[configCount];
 
         // remember copy is special (!)
         blendedConfig = new AudioDSPCore.Config();
         blendedConfig.CopyFrom(defaultConfig.config);
 
         debug = new DebugInfo();
-        debug.dist = new float[AudioDSPCore.Config.maxParamCount];
+        debug.dist = new float[configCount];
         debug.dist[configCount-1] = -1f;
     }
 

@@ -151,7 +151,7 @@ public class AudioMove : UniverseBehaviour
         float speed = 0;
         // If we're at the start of the scene let the pos update a few times first
         // Also catch the case dt=0 (sometimes happens) to avoid division by zero errors
-        if (Time.frameCount > sleepFrames && dt > 0) {
+        if (Time.frameCount > sleepFrames && dt > 0 && isInitialized) {
             // Speed is in scaled world units per second, e.g. a 0.1 unit move in a 1/60 s frame
             // with scale 1 gives 6.
             speed = dpos.magnitude * scale / dt;
@@ -171,8 +171,8 @@ public class AudioMove : UniverseBehaviour
         // smooths the value but with an infinite tail
         // tail is determined by input argument [0,1).
         if (useFilterMedian) {
-            // Three frames go to a dedicated filter; other sizes resize the generic median buffer
-            // on every call, which takes the slider value live.
+            // Three frames go to a dedicated filter; other sizes go to the generic median buffer,
+            // which takes the slider value live.
             if (medianFilterFrames == 3) {
                 filteredSpeed = filterMedian3.Process(speed);
             } else {
@@ -184,9 +184,9 @@ public class AudioMove : UniverseBehaviour
         }
 
         if (useFilterIIR) {
-            // The falling cutoff is chosen when the median output drops below last frame's raw
+            // The falling cutoff is chosen while the median output is below last frame's filtered
             // speed, so decay and attack can be smoothed differently.
-            if (filteredSpeed < speedOld) {
+            if (filteredSpeed < speedFilteredOld) {
                 filter1Pole.SetCutoffLPF(downFilter_hz);
             } else {
                 filter1Pole.SetCutoffLPF(upFilter_hz);
@@ -222,6 +222,7 @@ public class AudioMove : UniverseBehaviour
         speedFilteredOld = filteredSpeed;
         speedOld = speed;
         posOld = posCur;
+        isInitialized = true;
         // The cached value is the unfiltered speed, not the value sent to the parameter.
         cachedSpeed = speed;
     }

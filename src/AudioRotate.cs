@@ -93,7 +93,7 @@ public class AudioRotate : UniverseBehaviour
         Quaternion oriCur = srcTransform.rotation;
 
         float rotate = 0;
-        if (Time.frameCount > sleepFrames) {
+        if (Time.frameCount > sleepFrames && isInitialized) {
             // Degrees per frame, not per second, so the value scales with frame rate; e.g. 90
             // degrees a second at 60 fps gives 1.5 with scale 1.
             rotate = Quaternion.Angle(oriCur, oriOld) * scale;
@@ -105,8 +105,8 @@ public class AudioRotate : UniverseBehaviour
         // smooths the value but with an infinite tail
         // tail is determined by input argument [0,1).
         if (useFilter) {
-            // Unlike AudioMove, rising or falling is judged on the raw angle before filtering.
-            if (rotate < speedOld) {
+            // As in AudioMove, falling is judged against last frame's filtered speed.
+            if (rotate < speedFilteredOld) {
                 filter.SetCutoffLPF(downFilter_hz);
             } else {
                 filter.SetCutoffLPF(upFilter_hz);
@@ -147,6 +147,7 @@ public class AudioRotate : UniverseBehaviour
         speedFilteredOld = filteredSpeed;
         speedOld = rotate;
         oriOld = oriCur;
+        isInitialized = true;
     }
 
     bool isPlaying;

@@ -44,6 +44,8 @@ public class AudioSequencer : UniverseBehaviour
             long curTime = dspCore.dspTime_smp;
             // -1 means the core has no sample time yet, so nothing is scheduled.
             if (curTime != -1 && (curTime + bufTime) >= nextSeqTime) {
+                // A pass never starts behind the clock, e.g. when the sequencer starts late.
+                nextSeqTime = System.Math.Max(nextSeqTime, curTime);
                 ScheduleEvents(nextSeqTime);
                 // One pass lasts scoreLength times noteDuration samples, e.g. 8 notes of 24000
                 // give 192000 samples, 4 s at 48000 Hz.

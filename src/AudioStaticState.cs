@@ -208,12 +208,13 @@ public class AudioStaticState
             string pluginName = pluginNames[i];
 
             uint handle = 0;
-            Check(lls.loadPlugin(pluginName, out handle), "LLS load plugin " + pluginName);
+            bool loaded = Check(lls.loadPlugin(pluginName, out handle), "LLS load plugin " + pluginName);
 
             // Build plugin info
             string fullDllPath = pluginDir + "/" + pluginName;
             DateTime modificationTime = System.IO.File.GetLastWriteTime(fullDllPath);
-            string fileVersion = FileVersionInfo.GetVersionInfo(fullDllPath).FileVersion;
+            // A plugin that did not load may have no file to read a version from.
+            string fileVersion = loaded ? FileVersionInfo.GetVersionInfo(fullDllPath).FileVersion : "";
 
             string displayedName = pluginName;
 
@@ -372,12 +373,13 @@ public class AudioStaticState
             {
                 case (SYSTEM_CALLBACK_TYPE.ERROR):
                     ERRORCALLBACK_INFO info = (ERRORCALLBACK_INFO)MarshalHelper.PtrToStructure(commanddata1, typeof(ERRORCALLBACK_INFO));
+                    msg = string.Format("[FMOD LLS] error: {0} in {1}", info.result, Marshal.PtrToStringAnsi(info.functionname));
                     break;
                 case (SYSTEM_CALLBACK_TYPE.OUTPUTUNDERRUN):
                     errorCountBufferUnderrun++;
                     break;
                 default:
-                    string mssgErr = String.Format("[FMOD LLS] callback:\nArguments:" +
+                    msg = String.Format("[FMOD LLS] callback:\nArguments:" +
                                                    $"\n - system: {system}" +
                                                    $"\n - type: {type}" +
                                                    $"\n - commanddata1: {commanddata1}" +
@@ -385,6 +387,8 @@ public class AudioStaticState
                                                    $"\n - userdata: {userdata}");
                     break;
             }
+            if (msg.Length > 0)
+                AudioSystem.Log(LogType.Error, null, msg);
         }
         catch (Exception e)
         {
@@ -399,13 +403,14 @@ public class AudioStaticState
     }
 
     /// <summary>
-    /// Returns true only for RESULT.OK. Callers decide whether to act on a failure.
+    /// Returns true only for RESULT.OK and logs a failure with its description. Callers decide
+    /// whether to act on a failure.
     /// </summary>
     static bool Check(RESULT result, string description)
     {
         if (result != RESULT.OK)
         {
-            return false;
+            return AudioSystem.Check(result, description);
         }
 
         return true;

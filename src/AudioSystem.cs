@@ -286,10 +286,9 @@ public class AudioSystem
     }
 
 
-    public FMOD.RESULT GetEventDescription (FMOD.GUID guid, FMOD.Studio.EventDescription evtDesc)
+    public FMOD.RESULT GetEventDescription (FMOD.GUID guid, out FMOD.Studio.EventDescription evtDesc)
     {
-        FMOD.Studio.EventDescription desc;
-        FMOD.RESULT res = ss.getEventByID (guid, out desc);
+        FMOD.RESULT res = ss.getEventByID (guid, out evtDesc);
         return res;
     }
 
@@ -686,7 +685,7 @@ public class AudioSystem
         str.Add (" %");
         str.Add ("\n    GEOMETRY     :", cpu_usage_dsp.geometry);
         str.Add (" %");
-        str.Add ("\n    update       :", cpu_usage_dsp.geometry);
+        str.Add ("\n    update       :", cpu_usage_dsp.update);
         str.Add (" %");
 
         int currentAlloc;

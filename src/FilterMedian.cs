@@ -11,8 +11,7 @@ public class FilterMedian
 
     public void EnsureSize (int size)
     {
-        // Compares the current fill level, not capacity, with the requested size.
-        if (buf.size != size)
+        if (buf.capacity != size)
         {
             buf.Reallocate (size);
             bufSorted = new float[size];

@@ -54,6 +54,8 @@ public class TestFMOD : UniverseBehaviour
         // The description is looked up by the event path the inspector sets; CheckStuff reports
         // the case where it is empty.
         eventDescription = FMODUnity.RuntimeManager.GetEventDescription(evtName);
+        if (evtInstance.isValid())
+            CheckError(evtInstance.release());
         CheckError(eventDescription.createInstance(out evtInstance));
     }
 
@@ -189,12 +191,17 @@ public class TestFMOD : UniverseBehaviour
     void TestInstrument()
     {
         Debug.LogFormat("TestInstrument");
-        // This creates a new low-level system without releasing any earlier one. The event itself
+        // Any earlier low-level system is released before a new one is made. The event itself
         // plays through FMODUnity's Studio system.
+        if (system.hasHandle())
+            AudioSystem.CheckError(system.release(), this);
+
         AudioSystem.CheckError(FMOD.Factory.System_Create(out system), this);
         AudioSystem.CheckError(system.init(32, FMOD.INITFLAGS.CHANNEL_DISTANCEFILTER, IntPtr.Zero), this);
 
         testInstrEvtDesc = FMODUnity.RuntimeManager.GetEventDescription(testInstrName);
+        if (testInstrEvtInst.isValid())
+            CheckError(testInstrEvtInst.release());
         CheckError(testInstrEvtDesc.createInstance(out testInstrEvtInst));
 
         AudioSystem.CheckError(testInstrEvtInst.start(), this);
@@ -265,6 +272,7 @@ public class TestFMOD : UniverseBehaviour
         Debug.LogFormat("StopTestInstrument");
         StopCoroutine("TestInstrumentCoroutine");
         testInstrEvtInst.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
+        testInstrEvtInst.release();
         system.release();
     }
 

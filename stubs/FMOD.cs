@@ -76,7 +76,7 @@ namespace FMOD
 
     public struct CPU_USAGE
     {
-        public float dsp, stream, geometry, convolution1, convolution2;
+        public float dsp, stream, geometry, update, convolution1, convolution2;
     }
 
     public struct DSP_METERING_INFO

@@ -70,6 +70,10 @@ public class DspCoreTests : IDisposable
         Assert.Equal (0.25f, Param (Bob (), 11));
         Assert.Contains ("[ BOB ] -> FADER\n\nInfo: BOB t=", dspCore.DebugInfo ());
         Assert.EndsWith (" n=1", dspCore.DebugInfo ());
+        // A reply longer than the buffer is cut to it.
+        var bob = Bob ();
+        var shortBuffer = new byte[4];
+        Assert.Equal (4, AudioDSPCore.GetDataString (ref bob, AudioDSPCore.Opcode.Out_get_info, shortBuffer, null));
 
         typeof (AudioDSPCore).GetMethod ("NoteOff", BindingFlags.Instance | BindingFlags.NonPublic).Invoke (dspCore, null);
         Assert.EndsWith (" n=2", dspCore.DebugInfo ());
@@ -97,7 +101,9 @@ public class DspCoreTests : IDisposable
     {
         var near = scene.Object ("Near", active: false);
         Config<AudioDSPCoreConfig> (near, AudioDSPCore.DSPType.BOB, 1f);
-        Config<AudioDSPCoreConfig> (scene.Object ("Other type", active: false), AudioDSPCore.DSPType.K88, 5f).gameObject.SetActive (true);
+        var otherType = scene.Object ("Other type", active: false);
+        Config<AudioDSPCoreConfig> (otherType, AudioDSPCore.DSPType.K88, 5f);
+        otherType.SetActive (true);
         near.SetActive (true);
         var defaultConfig = Config<AudioDSPCoreConfig> (scene.Object ("Default"), AudioDSPCore.DSPType.BOB, 0f);
 
@@ -128,6 +134,12 @@ public class DspCoreTests : IDisposable
         Assert.Equal (0f, beyond.value);
         Assert.Contains ("Near                    : dist     60.0 weight   0.00", beyond.weights);
         Assert.Contains ("Default                 : dist     -1.0 weight   1.00", beyond.weights);
+
+        // A default outside the pool still gets the last slot when every pooled config shares its type.
+        otherType.SetActive (false);
+        defaultConfig.gameObject.SetActive (false);
+        typeof (AudioDSPCoreConfigBlender).GetMethod ("CacheAllConfigs", BindingFlags.Instance | BindingFlags.NonPublic).Invoke (blender, null);
+        Assert.Equal (1f, At (20).value);
     }
 
     [Fact]
@@ -167,29 +179,33 @@ public class DspCoreTests : IDisposable
         score.resizeScore (10);
         score.resizeScore (4);
         Assert.Equal (new[] { 0, AudioSequencer.restNote, 5, 7, 0, 10, 2, 15, 0, 0 }, score.notes);
+        // The sequencer starts once the clock is past a whole pass: its first pass starts at the clock.
+        scene.Frames (200);
         var sequencer = core.AddComponent<AudioSequencer> ();
         sequencer.score = score;
 
-        scene.Frames (4);
+        scene.Frames (1);
+        long start = dspCore.dspTime_smp;
+        scene.Frames (3);
         Assert.EndsWith (" n=14", dspCore.DebugInfo ());
         byte[] pass = Received (Bob ());
         Assert.Equal ((byte)'N', pass[8]);
         Assert.Equal (40, pass[9]);
-        Assert.Equal (0L, BitConverter.ToInt64 (pass, 16));
+        Assert.Equal (start, BitConverter.ToInt64 (pass, 16));
         Assert.Equal ((byte)'X', pass[24]);
-        Assert.Equal (12000L, BitConverter.ToInt64 (pass, 32));
+        Assert.Equal (start + 12000L, BitConverter.ToInt64 (pass, 32));
         Assert.Equal (45, pass[8 + 32 + 1]);
-        Assert.Equal (48000L, BitConverter.ToInt64 (pass, 8 + 32 + 8));
+        Assert.Equal (start + 48000L, BitConverter.ToInt64 (pass, 8 + 32 + 8));
         Assert.Equal ((byte)'!', pass[8 + 14 * 16]);
 
         // The next pass goes out in the frame whose clock reading comes within bufTime of it.
-        while (dspCore.dspTime_smp + AudioSequencer.bufTime < 192000)
+        while (dspCore.dspTime_smp + AudioSequencer.bufTime < start + 192000)
         {
             Assert.EndsWith (" n=14", dspCore.DebugInfo ());
             scene.Frames (1);
         }
         Assert.EndsWith (" n=28", dspCore.DebugInfo ());
-        Assert.Equal (192000L, BitConverter.ToInt64 (Received (Bob ()), 16));
+        Assert.Equal (start + 192000L, BitConverter.ToInt64 (Received (Bob ()), 16));
     }
 
     [Fact]

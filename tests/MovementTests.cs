@@ -40,7 +40,10 @@ public class MovementTests : IDisposable
     [Fact]
     public void MoveSoundFollowsSpeedAndStartsAndStopsWithOneShots ()
     {
-        var audioMove = Mover (m => m.autoStartAndStop = true);
+        var audioMove = Mover (m => { m.autoStartAndStop = true; m.transform.position = new Vector3 (5, 0, 0); });
+        // Standing away from the origin, the first frame only takes the first reading.
+        scene.Frames (2);
+        Assert.Equal (PLAYBACK_STATE.STOPPED, AudioScene.State (move));
         Walk (3, 3f);
         Assert.Equal (PLAYBACK_STATE.PLAYING, AudioScene.State (move));
         Assert.Equal (PLAYBACK_STATE.PLAYING, AudioScene.State (start));
@@ -103,6 +106,7 @@ public class MovementTests : IDisposable
     public void IirFilterRisesAndFallsWithItsOwnCutoffs ()
     {
         Mover (m => { m.autoStartAndStop = true; m.useFilterIIR = true; m.upFilter_hz = 25f; m.downFilter_hz = 0.5f; });
+        scene.Frames (1);
         Walk (1, 3f);
         Walk (1, 3f);
         float rising = Speed ();
@@ -123,6 +127,13 @@ public class MovementTests : IDisposable
         float[] out5 = Array.ConvertAll (input, x => { median5.EnsureSize (5); return median5.Process (x); });
         Assert.Equal (new float[] { 0, 3, 3, 3, 3, 3, 3, 3, 3, 3, 3, 30, 30, 3, 3 }, out3);
         Assert.All (out5, y => Assert.Equal (3f, y));
+
+        // A new window size starts the window afresh, also before the old one has filled.
+        var shrunk = new FilterMedian ();
+        shrunk.EnsureSize (5);
+        Array.ForEach (new float[] { 3, 3, 3 }, x => shrunk.Process (x));
+        shrunk.EnsureSize (3);
+        Assert.Equal (7f, shrunk.Process (7));
     }
 
     [Fact]
@@ -136,6 +147,9 @@ public class MovementTests : IDisposable
         rotate.sleepFrames = 0;
         rotate.stopThreshold = 0.5f;
         turner.SetActive (true);
+        // At rest, also on the first frame: nothing starts.
+        scene.Frames (2);
+        Assert.Equal (PLAYBACK_STATE.STOPPED, AudioScene.State (sound));
         float angle = 0;
         scene.Frames (3, i => turner.transform.rotation = Quaternion.Euler (0, angle += 1.5f, 0));
         Assert.Equal (PLAYBACK_STATE.PLAYING, AudioScene.State (sound));

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using FMOD;
 using FMOD.Studio;
 using FMODUnity;
@@ -20,7 +21,13 @@ public class StartTests : IDisposable
         Assert.Contains (" K88     2.0.4 verified.", staticInfo ());
 
         Assert.False (audio.SetBufferSize (1024, 4));
-        Assert.True (audio.SetBufferSize (512, 2));
+        // A plug-in file that is missing is reported, and the rest still load.
+        string wither = Application.dataPath + "/Plugins/x86_64/wither.dll";
+        File.Move (wither, wither + ".away");
+        try { Assert.True (audio.SetBufferSize (512, 2)); }
+        finally { File.Move (wither + ".away", wither); }
+        Assert.Contains (" wither.dll  Couldn't load!", staticInfo ());
+        Assert.Contains ("FMOD Error: LLS load plugin wither.dll: ERR_FILE_NOTFOUND", AudioScene.ReadLog ());
         audio.lowLevelSystem.getDSPBufferSize (out uint length, out int count);
         Assert.Equal ((512u, 2), (length, count));
         Assert.Equal ("2.0.4", AudioDSPCore.GetVersionString ("K88"));
@@ -82,6 +89,9 @@ public class StartTests : IDisposable
 
         audio.GetEventDescription ("event:/Pulse").getPath (out string path);
         Assert.Equal ("event:/Pulse", path);
+        Assert.Equal (RESULT.OK, audio.GetEventDescription (audio.PathToGUID (moveId), out EventDescription byGuid));
+        byGuid.getPath (out path);
+        Assert.Equal ("event:/Move", path);
         Assert.True (audio.TryGetEventDescription ("event:/Move", out EventDescription move));
         Assert.True (move.isValid ());
         Assert.False (audio.TryGetEventDescription ("event:/Nothing", out EventDescription none));

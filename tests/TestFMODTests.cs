@@ -54,6 +54,11 @@ public class TestFMODTests : IDisposable
         Assert.Equal (2f, pitch);
         Press ("Stop");
         Assert.Contains ("evtInstance playbackState: STOPPED", GUI.screen);
+
+        // Init again releases the instance it replaces.
+        var first = Field<FMOD.Studio.EventInstance> ("evtInstance");
+        Press ("Init");
+        Assert.False (first.isValid ());
     }
 
     [Fact]
@@ -75,6 +80,8 @@ public class TestFMODTests : IDisposable
         var console = new StringWriter ();
         var stdout = Console.Out;
         Console.SetOut (console);
+        Call ("Initialize");
+        var lowLevel = Field<FMOD.System> ("system");
         Call ("TestInstrument");
         Console.SetOut (stdout);
         Assert.Contains ("[Log] group 'Instrument': subgroups 0, DSPs 3, channels 1\n[Log] DSP 0 'FADER'\n[Log] DSP 1 'ECHO'\n[Log] DSP 2 'UNKNOWN'\n", console.ToString ());
@@ -96,11 +103,16 @@ public class TestFMODTests : IDisposable
         Assert.Equal (new sbyte[] { 30, 35, 37, 30 }, notes);
 
         Call ("StopTestInstrument");
-        scene.Frames (30);
         var info = new byte[32];
         int n = AudioDSPCore.GetDataString (ref instrument, AudioDSPCore.Opcode.Out_get_info, info, null);
-        // Five notes of three records each went out before the stop, none after it.
+        // Five notes of three records each went out before the stop, none after it, and the stopped
+        // instance is released.
         Assert.EndsWith (" n=15", System.Text.Encoding.ASCII.GetString (info, 0, n));
+        int sequenceIdx = Field<int> ("sequenceIdx");
+        scene.Frames (30);
+        Assert.Equal (sequenceIdx, Field<int> ("sequenceIdx"));
+        Assert.False (Field<FMOD.Studio.EventInstance> ("testInstrEvtInst").isValid ());
+        Assert.Equal (RESULT.ERR_INVALID_HANDLE, lowLevel.update ());
     }
 
     [Fact]
