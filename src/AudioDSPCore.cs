@@ -272,11 +272,11 @@ public class AudioDSPCore : UniverseBehaviour
     /// </summary>
     public static string Parse32bitVersionNumber(uint version)
     {
-        uint hexTopDown = version >> 24;
-        uint hexMiddle = (version >> 16) & 0xff;
-        uint hexBottom = version & 0xffff;
+        uint major = version >> 24;
+        uint minor = (version >> 16) & 0xff;
+        uint patch = version & 0xffff;
 
-        return string.Format("{0}.{1}.{2}", hexTopDown, hexMiddle, hexBottom);
+        return string.Format("{0}.{1}.{2}", major, minor, patch);
     }
 
     // Returns index to data parameter on the DSP or -1 if DSP couldn't be found

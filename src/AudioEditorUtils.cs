@@ -17,7 +17,7 @@ public static class AudioEditorUtils
         var sampleCount = buf.size;
 
         var bufRange = bufMax - bufMin;
-        var pix2Width = 1f / drawW;
+        var oneOverDrawW = 1f / drawW;
         var oneOverDrawH = 1f / drawH;
 
 
@@ -32,7 +32,7 @@ public static class AudioEditorUtils
             {
                 // Spreads the samples over the width; e.g. 512 samples across 256 pixels reads
                 // every second sample.
-                var sample = px * pix2Width * sampleCount;
+                var sample = px * oneOverDrawW * sampleCount;
 
                 // left
                 var buf0 = buf.GetFrontRelative((int)(sample));

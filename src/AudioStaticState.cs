@@ -20,11 +20,11 @@ public class AudioStaticState
                                                      | SYSTEM_CALLBACK_TYPE.ERROR
                                                      | SYSTEM_CALLBACK_TYPE.OUTPUTUNDERRUN;
 
-    // Access from AudioStateObject only
+    // Access from AudioSystem only
     internal FMOD.Studio.System ss;
     internal FMOD.System lls;
 
-    // Access from AudioStateObject only
+    // Access from AudioSystem only
     internal string[] pluginNames = {"BOB.dll", "modnet.dll", "weather.dll", "wither.dll", "wobble.dll", "K88.dll"};
 
     OUTPUTTYPE defaultOutput;
@@ -125,8 +125,8 @@ public class AudioStaticState
 
         // DEFERRED_CALLBACKS holds Studio callbacks back until the Studio system update runs,
         // instead of calling them from mixer threads.
-        FMOD.Studio.INITFLAGS statusStudio = FMOD.Studio.INITFLAGS.DEFERRED_CALLBACKS;
-        Check(ss.initialize(numVirtualTracks, statusStudio, initFlags, IntPtr.Zero), "Studio init");
+        FMOD.Studio.INITFLAGS studioInitFlags = FMOD.Studio.INITFLAGS.DEFERRED_CALLBACKS;
+        Check(ss.initialize(numVirtualTracks, studioInitFlags, initFlags, IntPtr.Zero), "Studio init");
 
         // Output was set to AUTODETECT, so this reads back the output type FMOD actually picked.
         // It is only meaningful once initialize has run.

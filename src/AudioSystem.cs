@@ -409,10 +409,10 @@ public class AudioSystem
     /// </summary>
     public float GetGlobalParameterValue (FMOD.Studio.PARAMETER_ID paramId)
     {
-        float value = -1f;
-        float finalValue;
-        if (ss.getParameterByID (paramId, out finalValue, out value) == RESULT.OK)
-            return value;
+        float value;
+        float finalValue = -1f;
+        if (ss.getParameterByID (paramId, out value, out finalValue) == RESULT.OK)
+            return finalValue;
         else
             return -1.0f;
     }
@@ -421,12 +421,12 @@ public class AudioSystem
 
     internal float GetGlobalParameterValue (AudioParameterGlobal param)
     {
-        float value = -1f;
-        float finalValue;
-        RESULT result = ss.getParameterByID (param.id, out finalValue, out value);
+        float value;
+        float finalValue = -1f;
+        RESULT result = ss.getParameterByID (param.id, out value, out finalValue);
         this.AddGlobalParameterDebug (param);
         if (result == RESULT.OK)
-            return value;
+            return finalValue;
         else
             return -1.0f;
     }
@@ -655,10 +655,10 @@ public class AudioSystem
             int rate;
             lls.getSoftwareFormat (out rate, out speakerMode, out numSpeakers);
 
-            // Milliseconds per sample frame despite the name; with 1024 frames, 4 buffers and
-            // 48000 Hz the latency is (4 - 1.5) * 1024 * 1000 / 48000 + 0.5, truncated to 53 ms.
-            float msPerBuffer = 1000.0f / (float)rate;
-            int latency = (int)(((float)dspBufferCount - 1.5f) * (float)dspBufferSizeFrames * msPerBuffer + 0.5f);
+            // With 1024 frames, 4 buffers and 48000 Hz the latency is
+            // (4 - 1.5) * 1024 * 1000 / 48000 + 0.5, truncated to 53 ms.
+            float msPerFrame = 1000.0f / rate;
+            int latency = (int)((dspBufferCount - 1.5f) * dspBufferSizeFrames * msPerFrame + 0.5f);
 
             str.Add ("\n  DSP buffers    : ");
             str.AddInt (dspBufferCount);
@@ -741,10 +741,10 @@ public class AudioSystem
 
                 LOADING_STATE loadingState = new LOADING_STATE ();
                 LOADING_STATE sampleLoadingState = new LOADING_STATE ();
-                int insCount = 0;
+                int eventCount = 0;
                 bank.getLoadingState (out loadingState);
                 bank.getSampleLoadingState (out sampleLoadingState);
-                bank.getEventCount (out insCount);
+                bank.getEventCount (out eventCount);
 
                 str.Add ("\n");
                 str.AddInt (i);
@@ -755,7 +755,7 @@ public class AudioSystem
                 str.Add ("\n    sampleloadingState :");
                 str.AddInt ((int)sampleLoadingState);
                 str.Add ("\n    events             : ");
-                str.AddInt (insCount);
+                str.AddInt (eventCount);
             }
             str.Add ("\n");
         }
@@ -774,10 +774,9 @@ public class AudioSystem
             str.Add ("\n  ");
             str.AddStringFixed (globalParamList.Get (i).path, 18);
             str.Add (" ");
-            float v = 0, label = 0;
-            // The second out value is the one printed here.
-            ss.getParameterByID (globalParamList.Get (i).id, out v, out label);
-            str.AddFloat (label, 4, 2);
+            float value = 0, finalValue = 0;
+            ss.getParameterByID (globalParamList.Get (i).id, out value, out finalValue);
+            str.AddFloat (finalValue, 4, 2);
         }
     }
 
