@@ -287,14 +287,12 @@ public class AudioDSPCore : UniverseBehaviour
         // caller.
         if (evtInstance.isValid())
         {
-            string dspName = null;
-            dspName = type.ToString();
+            string dspName = type.ToString();
 
             // Look for the volumetric DSPs inserted by the AudioDSPCoreCtrl on the instance!
             if (FMODUtils.FindDSPOnEventInstance(ei, dspName, out dsp, out dspIdx, this))
             {
-                FMOD.DSP_PARAMETER_DATA_TYPE dataParamType = FMOD.DSP_PARAMETER_DATA_TYPE.USER;
-                AudioSystem.CheckError(dsp.getDataParameterIndex((int)dataParamType, out dataParamIdx), this);
+                AudioSystem.CheckError(dsp.getDataParameterIndex((int)FMOD.DSP_PARAMETER_DATA_TYPE.USER, out dataParamIdx), this);
             }
             else
             {
@@ -345,7 +343,7 @@ public class AudioDSPCore : UniverseBehaviour
     void SendData(Opcode opcode, byte[] data)
     {
         AudioSystem.CheckError(
-            dsp.setParameterInt(0, (int)0),
+            dsp.setParameterInt(0, (int)opcode),
             this
         );
         AudioSystem.CheckError(

@@ -173,14 +173,13 @@ public class AudioSystem
     public void SetMute (bool muteNew)
     {
         mute = muteNew;
-        FMOD.System llsys = staticState.lls;
         if (mute)
         {
-            Check (llsys.setOutput (OUTPUTTYPE.NOSOUND), "LLS set output NOSOUND", this);
+            Check (lls.setOutput (OUTPUTTYPE.NOSOUND), "LLS set output NOSOUND", this);
         }
         else
         {           
-            Check (llsys.setOutput (staticState.outputType), "LLS set default output", this);
+            Check (lls.setOutput (staticState.outputType), "LLS set default output", this);
         }
     }
 
@@ -288,8 +287,7 @@ public class AudioSystem
 
     public FMOD.RESULT GetEventDescription (FMOD.GUID guid, out FMOD.Studio.EventDescription evtDesc)
     {
-        FMOD.RESULT res = ss.getEventByID (guid, out evtDesc);
-        return res;
+        return ss.getEventByID (guid, out evtDesc);
     }
 
 
@@ -717,7 +715,7 @@ public class AudioSystem
 
         FMOD.ADVANCEDSETTINGS advancedSettings = new FMOD.ADVANCEDSETTINGS ();
         lls.getAdvancedSettings (ref advancedSettings);
-        str.Add ("\n  Profile Port  : ", (int)advancedSettings.profilePort);
+        str.Add ("\n  Profile Port  : ", advancedSettings.profilePort);
         str.Add ("\n  Buffer underruns     ", AudioStaticState.errorCountBufferUnderrun);
         str.Add ("\n  Err # sched. in past ", AudioStaticState.errorCountSchedulePast);
         str.Add ("\n  Err # WASAPI starvat.", AudioStaticState.errorCountWASAPIStarvation);

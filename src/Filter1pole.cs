@@ -26,8 +26,7 @@ public class Filter1pole
     /// </summary>
     public void SetCutoffLPF (float cutoff_hz)
     {
-        float cut = cutoff_hz;
-        float costh = (float)Math.Cos (PI2 * cut / Fs);
+        float costh = (float)Math.Cos (PI2 * cutoff_hz / Fs);
         float bb = 2.0f - costh - (float)Math.Sqrt ((2.0f - costh) * (2.0f - costh) - 1.0f);
         this.a = 1.0f - bb;
         this.b = bb;
@@ -39,8 +38,7 @@ public class Filter1pole
     /// </summary>
     public void SetCutoffHPF (float cutoff_hz)
     {
-        float cut = cutoff_hz;
-        float costh = (float)Math.Cos (PI2 * cut / Fs);
+        float costh = (float)Math.Cos (PI2 * cutoff_hz / Fs);
         float bb = 2.0f + costh - (float)Math.Sqrt ((2.0f + costh) * (2.0f + costh) - 1.0f);
         this.a = bb - 1.0f;
         this.b = -bb;

@@ -120,9 +120,9 @@ public class TestFMOD : UniverseBehaviour
         if (busChannelGroup.hasHandle())
         {
             FMOD.VECTOR listenerPos = new FMOD.VECTOR();
-            listenerPos.x = (float)Mathf.Cos(Time.time) * rotationRadius;
+            listenerPos.x = Mathf.Cos(Time.time) * rotationRadius;
             listenerPos.y = 0.0f;
-            listenerPos.z = (float)Mathf.Sin(Time.time) * rotationRadius;
+            listenerPos.z = Mathf.Sin(Time.time) * rotationRadius;
 
             FMOD.VECTOR listenerVel = new FMOD.VECTOR();
             listenerVel.x = 0f;
