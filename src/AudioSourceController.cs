@@ -95,14 +95,14 @@ public class AudioSourceController : UniverseBehaviour, IEventInstanceController
         return eventInstance;
     }
 
-    public bool GetParameterInternal(PARAMETER_ID paramIdx, out float value)
+    public bool GetParameterInternal(PARAMETER_ID id, out float value)
     {
-        return AudioSystem.Check(eventInstance.getParameterByID(paramIdx, out value, out _), "Get parameter", this);
+        return AudioSystem.Check(eventInstance.getParameterByID(id, out value, out _), "Get parameter", this);
     }
 
-    public void SetParameterInternal(PARAMETER_ID paramIdx, float value)
+    public void SetParameterInternal(PARAMETER_ID id, float value)
     {
-        AudioSystem.Check(eventInstance.setParameterByID(paramIdx, value), "Set parameter", this);
+        AudioSystem.Check(eventInstance.setParameterByID(id, value), "Set parameter", this);
     }
 
     public void SetParameterInternalByLabel(PARAMETER_ID id, string value)

@@ -30,8 +30,8 @@ public interface IEventInstanceController
     /// Returns the instance at idx, for controllers that manage more than one instance.
     /// </summary>
     FMOD.Studio.EventInstance GetEventInstance(int idx);
-    bool GetParameterInternal(FMOD.Studio.PARAMETER_ID paramIdx, out float value);
-    void SetParameterInternal(FMOD.Studio.PARAMETER_ID paramIdx, float value);
+    bool GetParameterInternal(FMOD.Studio.PARAMETER_ID id, out float value);
+    void SetParameterInternal(FMOD.Studio.PARAMETER_ID id, float value);
     void SetParameterInternalByLabel(FMOD.Studio.PARAMETER_ID id, string value);
 
     /// <summary>
