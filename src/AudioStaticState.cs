@@ -138,7 +138,7 @@ public class AudioStaticState
     }
 
     /// <summary>
-    /// Loads a bank from the designated bank path. Adds to the bank gets info list for debugging.
+    /// Loads a bank from the designated bank path. Adds the bank to the info list for debugging.
     /// </summary>
     internal bool LoadBank(string bankName, bool async = false)
     {
